@@ -46,7 +46,7 @@ class Program
 		{
 			HideWindowFromTaskbar(GetConsoleWindow(), false);
 		}
-		LogFileName = cfg.LogPath+"\\NIS" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+		LogFileName = cfg.LogPath + Path.DirectorySeparatorChar + "NIS" + DateTime.Now.ToString("yyyyMMdd") + ".log";
 		TimerCallback tm = new TimerCallback(checktime);
 		System.Threading.Timer timer = new System.Threading.Timer(tm, null, 1000, (int)TimeSpan.FromDays(1.0).TotalMilliseconds);
 		void checktime(object state)

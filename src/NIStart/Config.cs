@@ -16,7 +16,7 @@ namespace NIStart
 		}
 		public string ConfigName { get; set; } = "";
 		public string Path { get; set; } = "";
-		public string FullFile { get { return Path + "\\" + FileName; } }
+		public string FullFile { get { return Path + System.IO.Path.DirectorySeparatorChar + FileName; } }
 		public string FileName { get; set; } = "";
 		public string EndSig { get; set; } = "***";
 		public bool Serial { get; set; }
