@@ -78,6 +78,7 @@ class Program
 			watcher.Changed += OnChanged;
 			watcher.Created += OnCreated;
 			watcher.Deleted += OnDeleted;
+			watcher.Renamed += OnRenamed;
 		watcher.Error += OnError;
 
 		watcher.Filter = cfg.FileName;
