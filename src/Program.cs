@@ -178,7 +178,7 @@ class Program
 							{
 								file = file.Substring(0, file.Length - 1);
 							}
-							while ((!File.Exists(file)) && (parameter.IndexOf(" ") > -1))
+							while ((!File.Exists(file)) && (parameter != ""))
 							{
 								file = file + " " + parameter.Split(' ')[0];
 								if (file.EndsWith("\"")) 
@@ -187,6 +187,8 @@ class Program
 								}
 								if (parameter.IndexOf(" ")> -1)
 									parameter = parameter.Substring(parameter.IndexOf(" ")).Trim();
+								else
+									parameter = "";
 							}
 							if (!File.Exists(file)) { Log(file+" not found"); continue; }
 							System.Diagnostics.Process proc = System.Diagnostics.Process.Start(file, parameter);
