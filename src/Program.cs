@@ -191,10 +191,17 @@ class Program
 									parameter = "";
 							}
 							if (!File.Exists(file)) { Log(file+" not found"); continue; }
-							System.Diagnostics.Process proc = System.Diagnostics.Process.Start(file, parameter);
-							if (cfg.Serial) 
+							try
 							{
-								proc.WaitForExit();
+								System.Diagnostics.Process proc = System.Diagnostics.Process.Start(file, parameter);
+								if (cfg.Serial) 
+								{
+									proc.WaitForExit();
+								}
+							}
+							catch (Exception e)
+							{
+								PrintException(e);
 							}
 						}
 					}

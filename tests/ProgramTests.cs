@@ -88,13 +88,13 @@ public class ProgramTests
 	}
 
 	[Fact]
-	public void TriggerCreatedWhileWatchingRunsEachProgramAndLogsTheMissingOne()
+	public void TriggerCreatedWhileWatchingRunsEachProgramPastOneThatFailsAndLogsTheMissingOne()
 	{
 		using Run run = new Run();
 		run.Start(run.Basic);
 		run.WaitFor(() => run.Output.Contains("Watch started"));
 		string tmp = Path.Combine(run.Dir, "go.tmp");
-		File.WriteAllText(tmp, "\"" + run.Prog("a") + "\"\n" + run.Prog("b") + " x y\n" + run.Dir + "/missing\n***\n");
+		File.WriteAllText(tmp, run.Dir + "/NIStart.config\n\"" + run.Prog("a") + "\"\n" + run.Prog("b") + " x y\n" + run.Dir + "/missing\n***\n");
 		File.Move(tmp, run.Trigger);
 		run.WaitFor(() => run.Out.Split('\n').Length == 3 && run.Output.Contains("Created: " + run.Trigger));
 		Assert.Equal(new[] { "", "a", "b x y" }, run.Out.Split('\n').Order());
