@@ -193,7 +193,7 @@ class Program
 							if (!File.Exists(file)) { Log(file+" not found"); continue; }
 							try
 							{
-								System.Diagnostics.Process proc = System.Diagnostics.Process.Start(file, parameter);
+								using System.Diagnostics.Process proc = System.Diagnostics.Process.Start(file, parameter);
 								if (cfg.Serial) 
 								{
 									proc.WaitForExit();
