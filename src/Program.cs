@@ -20,7 +20,7 @@ class Program
 	const int WS_EX_APPWINDOW = 0x40000;
 	static void HideWindowFromTaskbar(IntPtr pMainWindow, bool BShow)
 	{
-		int iCurrentStyle = SetWindowLong(pMainWindow, GWL_EXSTYLE, ~WS_EX_APPWINDOW);
+		int iCurrentStyle = SetWindowLong(pMainWindow, GWL_EXSTYLE, GetWindowLong(pMainWindow, GWL_EXSTYLE) & ~WS_EX_APPWINDOW);
 		if (BShow)
 			ShowWindow(pMainWindow, 5);
 		else
