@@ -93,7 +93,7 @@ class Program
 		{
 		}
 		}
-		finally { if (watcher != null) watcher.Dispose(); }
+		finally { if (watcher != null) watcher.Dispose(); timer.Dispose(); }
 		void OnChanged(object sender, FileSystemEventArgs e)
 		{
 			if (e.ChangeType != WatcherChangeTypes.Changed)
