@@ -31,7 +31,7 @@ class Program
 	{
 		string LogFileName = "NIS" + DateTime.Now.ToString("yyyyMMdd") + ".log";
 		Config cfg = new Config();
-		if (!cfg.IsInitaialized) 
+		if (!cfg.IsInitialized) 
 		{
 			Log("Config Fehler.");
 			Console.WriteLine("Config Fehler.");

@@ -10,7 +10,7 @@ namespace NIStart
 	{
 		private bool _initialized = false;
 
-		public bool IsInitaialized 
+		public bool IsInitialized 
 		{ 
 			get { return _initialized; } 
 		}
