@@ -20,7 +20,7 @@ class Program
 	const int WS_EX_APPWINDOW = 0x40000;
 	static void HideWindowFromTaskbar(IntPtr pMainWindow, bool BShow)
 	{
-		int iCurrentStyle = SetWindowLong(pMainWindow, GWL_EXSTYLE, GetWindowLong(pMainWindow, GWL_EXSTYLE) & ~WS_EX_APPWINDOW);
+		SetWindowLong(pMainWindow, GWL_EXSTYLE, GetWindowLong(pMainWindow, GWL_EXSTYLE) & ~WS_EX_APPWINDOW);
 		if (BShow)
 			ShowWindow(pMainWindow, 5);
 		else
@@ -47,8 +47,7 @@ class Program
 			HideWindowFromTaskbar(GetConsoleWindow(), false);
 		}
 		LogFileName = cfg.LogPath + Path.DirectorySeparatorChar + "NIS" + DateTime.Now.ToString("yyyyMMdd") + ".log";
-		TimerCallback tm = new TimerCallback(checktime);
-		System.Threading.Timer timer = new System.Threading.Timer(tm, null, 1000, (int)TimeSpan.FromDays(1.0).TotalMilliseconds);
+		System.Threading.Timer timer = new System.Threading.Timer(checktime, null, 1000, (int)TimeSpan.FromDays(1.0).TotalMilliseconds);
 		void checktime(object state)
 		{
 			if (cfg.LogPath!= "") 
