@@ -18,10 +18,10 @@ class Program
 
 	const int GWL_EXSTYLE = -20;
 	const int WS_EX_APPWINDOW = 0x40000;
-	static void HideWindowFromTaskbar(IntPtr pMainWindow, bool BShow)
+	static void HideWindowFromTaskbar(IntPtr pMainWindow, bool bShow)
 	{
 		SetWindowLong(pMainWindow, GWL_EXSTYLE, GetWindowLong(pMainWindow, GWL_EXSTYLE) & ~WS_EX_APPWINDOW);
-		if (BShow)
+		if (bShow)
 			ShowWindow(pMainWindow, 5);
 		else
 			ShowWindow(pMainWindow, 0);
@@ -47,8 +47,8 @@ class Program
 			HideWindowFromTaskbar(GetConsoleWindow(), false);
 		}
 		LogFileName = cfg.LogPath + Path.DirectorySeparatorChar + "NIS" + DateTime.Now.ToString("yyyyMMdd") + ".log";
-		System.Threading.Timer timer = new System.Threading.Timer(checktime, null, 1000, (int)TimeSpan.FromDays(1.0).TotalMilliseconds);
-		void checktime(object state)
+		System.Threading.Timer timer = new System.Threading.Timer(DeleteOldLogs, null, 1000, (int)TimeSpan.FromDays(1.0).TotalMilliseconds);
+		void DeleteOldLogs(object state)
 		{
 			if (cfg.LogPath!= "") 
 			{
@@ -56,9 +56,9 @@ class Program
 				FileInfo[] files = directoryInfo.GetFiles("*.log");
 				foreach (var fl in files)
 				{
-					TimeSpan ts = DateTime.Now.Subtract(fl.CreationTime);
-					TimeSpan ts2 = new TimeSpan(30, 0, 0, 0);
-					if (ts > ts2) fl.Delete();
+					TimeSpan age = DateTime.Now.Subtract(fl.CreationTime);
+					TimeSpan maxAge = new TimeSpan(30, 0, 0, 0);
+					if (age > maxAge) fl.Delete();
 				}
 			}
 		}
@@ -150,22 +150,22 @@ class Program
 					return;
 				}
 				string[] lines = File.ReadAllLines(cfg.FullFile, Latin1);
-				List<string> l = new List<string>();
+				List<string> nonEmpty = new List<string>();
 				foreach (var s in lines)
 				{
 					if (s.Trim() != "") 
-						l.Add(s);
+						nonEmpty.Add(s);
 				}
-				string[] batches = l.ToArray();
-				if (batches.Length == 0)
+				string[] nonEmptyLines = nonEmpty.ToArray();
+				if (nonEmptyLines.Length == 0)
 				{
 					watcher.EnableRaisingEvents = true;
 					return;
 				}
-				if (batches[batches.Length - 1] == cfg.EndSig)
+				if (nonEmptyLines[nonEmptyLines.Length - 1] == cfg.EndSig)
 				{
 					File.Delete(cfg.FullFile);
-					foreach (string s in batches)
+					foreach (string s in nonEmptyLines)
 					{
 						if (!s.StartsWith(cfg.EndSig)&& s.Trim()!= "")
 						{
